@@ -1,0 +1,9 @@
+namespace DordaLix
+{
+    public enum Test
+    {
+        A =1,
+        B =2,
+        C=3
+    }
+}
