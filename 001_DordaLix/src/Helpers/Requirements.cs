@@ -10,6 +10,8 @@ namespace DordaLix.Helpers
 {
     public static class Requirements
     {
+        public static string SWResources { get { return AppDomain.CurrentDomain.BaseDirectory + @"Resources\"; } }
+        public static bool IsSql2012 { get { return CheckSqlServer2017(); } }
 
         public static bool CheckDotNet45()
         {

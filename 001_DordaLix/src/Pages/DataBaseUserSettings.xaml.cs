@@ -132,7 +132,7 @@ namespace DordaLix.Pages
                 //Create AS user
                 if (!(ExecSQLCommand(@"USE [master] 
                                         IF NOT EXISTS (SELECT * FROM sys.syslogins WHERE NAME = 'AS')
-                                            CREATE LOGIN [AS] WITH PASSWORD = <AS_PASSWORD_HASH> HASHED ,DEFAULT_DATABASE =[master], CHECK_EXPIRATION = OFF, CHECK_POLICY = OFF ", ConnectionString)
+                                            CREATE LOGIN [AS] WITH PASSWORD = " + Generals.GetAS() + @" HASHED ,DEFAULT_DATABASE =[master], CHECK_EXPIRATION = OFF, CHECK_POLICY = OFF ", ConnectionString)
                     && ExecSQLCommand(@" USE[" + EscapeName(CurrentDatabases) + @"]
                                     IF NOT EXISTS(SELECT * FROM sysusers where  NAME = 'AS')
                                         CREATE USER [AS] FOR LOGIN [AS]
@@ -199,7 +199,7 @@ namespace DordaLix.Pages
 
         public void GetConnectionString(string CurrentDatabases, string AR)
         {
-            _MirilorErpConnectionString = "Password=" + AR + ";Persist Security Info=True;User ID=arianerp;Connection Timeout =4;Initial Catalog=" + CurrentDatabases + ";Data Source=" + DatabaseBackupSettings.SelectedServer;
+            _MirilorErpConnectionString = "Password=" + AR + ";Persist Security Info=True;User ID=MirilorERP;Connection Timeout =4;Initial Catalog=" + CurrentDatabases + ";Data Source=" + DatabaseBackupSettings.SelectedServer;
         }
 
         protected bool ExecSQLCommand(string Query, string ConnectionString)
@@ -269,7 +269,6 @@ namespace DordaLix.Pages
             {
                 string[] DataBases;
                 DataBases = GetDBs(ConnectionString);
-                MainWindow._HasError = true;
                 if (DataBases == null)
                 {
                     MainWindow._HasError = true;

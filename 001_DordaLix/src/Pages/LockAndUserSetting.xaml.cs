@@ -240,7 +240,7 @@ namespace DordaLix.Pages
             Server = DatabaseBackupSettings.SelectedServer;
             RestoreDBName = DatabaseBackupSettings.RestoreDBName;
             System32Path = ExtractZipFile.Sys32Path;
-            ConnectionString = DataBaseUserSettings._PritaRixConnectionString;
+            ConnectionString = DataBaseUserSettings._MirilorErpConnectionString;
         }
 
         private void SaveSettings_Click(object sender, RoutedEventArgs e)
