@@ -67,7 +67,7 @@ namespace DordaLix.Pages
             string error = "";
             if (!DataBase.CheckConnection(ConnectionString, out error))
             {
-                ShowStatusBar("اتصال به پایگاه داده برقرار نیست.\r\n" + error, true);
+                ShowStatusBar("اتصال به پایگاه داده برقرار نیست.\r\n" + error);
                 return;
             }
             OnAction2(res =>
@@ -77,7 +77,7 @@ namespace DordaLix.Pages
                 else
                 {
                     MainWindow._HasError = true;
-                    ShowStatusBar("بازیابی پایگاه داده با خطا مواجه شد.", true);
+                    ShowStatusBar("بازیابی پایگاه داده با خطا مواجه شد.");
                 }
             }, "بازیابی پایگاه داده ...");
         }
@@ -120,11 +120,11 @@ namespace DordaLix.Pages
             }
         }
 
-        private void ShowStatusBar(string Message, bool IsError)
+        private void ShowStatusBar(string Message)
         {
             ErrorMessage.Dispatcher.Invoke(() =>
             {
-                ErrorMessage.Foreground = new System.Windows.Media.SolidColorBrush(IsError ? System.Windows.Media.Colors.Red : System.Windows.Media.Colors.Black);
+                ErrorMessage.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
                 ErrorMessage.Visibility = System.Windows.Visibility.Visible;
                 ErrorMessage.Text = Message;
             });
