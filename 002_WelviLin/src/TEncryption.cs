@@ -107,7 +107,8 @@ namespace WelviLin{
                     using(System.IO.MemoryStream memoryStream = new System.IO.MemoryStream(CipherText)){
                         using(System.Security.Cryptography.CryptoStream cryptoStream = new System.Security.Cryptography.CryptoStream(memoryStream, decryptor, System.Security.Cryptography.CryptoStreamMode.Read)){
                             byte[] PlainTextBytes = new byte[CipherText.Length];
-                            int decryptedByteCount = cryptoStream.Read(PlainTextBytes,0, PlainTextBytes.Length);
+                            int decryptedByteCount = 0, readByteCount;
+                            while((readByteCount = cryptoStream.Read(PlainTextBytes,decryptedByteCount, PlainTextBytes.Length - decryptedByteCount)) > 0){decryptedByteCount += readByteCount;}
                             Array.Resize(ref PlainTextBytes, decryptedByteCount);
                             return PlainTextBytes;
                         }

@@ -78,6 +78,22 @@ namespace DordaLix.Tests
         }
 
         [Fact]
+        public void DirectoriesCopyRecreatesAnExistingCrruntimeFolder()
+        {
+            string Source = NewFolder(), Target = Path.Combine(NewFolder(), "Other");
+            Directory.CreateDirectory(Path.Combine(Source, "crruntime"));
+            Directory.CreateDirectory(Path.Combine(Target, "crruntime"));
+            File.WriteAllText(Path.Combine(Source, "crruntime", "cr.msi"), "new");
+            File.WriteAllText(Path.Combine(Target, "crruntime", "cr.msi"), "old");
+            File.WriteAllText(Path.Combine(Target, "crruntime", "stale.dll"), "s");
+
+            Directories.Copy(Source, Target, true);
+
+            Assert.Equal("new", File.ReadAllText(Path.Combine(Target, "crruntime", "cr.msi")));
+            Assert.False(File.Exists(Path.Combine(Target, "crruntime", "stale.dll")));
+        }
+
+        [Fact]
         public void DirectoriesCopyThrowsWhenTheSourceIsMissing()
         {
             Assert.Throws<DirectoryNotFoundException>(() => Directories.Copy(Path.Combine(NewFolder(), "none"), NewFolder(), true));

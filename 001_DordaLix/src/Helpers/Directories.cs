@@ -28,9 +28,9 @@ namespace DordaLix.Helpers
                 dirs = dir.GetDirectories();
 
             // Recreate the crruntime directory; otherwise create the destination if it doesn't exist.
-            if (destDirName.ToLower() == "crruntime")
+            if (Path.GetFileName(destDirName).ToLower() == "crruntime")
             {
-                if (Directory.Exists(destDirName)) Directory.Delete(destDirName);
+                if (Directory.Exists(destDirName)) Directory.Delete(destDirName, true);
                 Directory.CreateDirectory(destDirName);
             }
             else if (!Directory.Exists(destDirName))

@@ -1,6 +1,7 @@
 using DordaLix.Helpers;
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -116,18 +117,22 @@ namespace DordaLix.Pages
             }
         }
 
-        private void SetupRequirements_Click(object sender, RoutedEventArgs e)
+        private async void SetupRequirements_Click(object sender, RoutedEventArgs e)
         {
             if (Generals.IsWeb == true)
             if (Generals.GetVersionFile(Requirements.SWResources + "Version\\", "*.zip", "", "setup") == "") 
             {
+                TaskCompletionSource<bool> downloaded = new TaskCompletionSource<bool>();
                 OnAction(
-                    async () =>
+                    () =>
                    {
-                       string url = "http://downloads.example/Customers/dl/Client/1.0.5.76.zip";
+                       string url = "https://downloads.example/Customers/dl/Client/1.0.5.76.zip";
                        bool res = false;
-                       res = await Generals.DownloadFile(new Uri(url), Requirements.SWResources + System.IO.Path.GetFileName(url));
+                       Directory.CreateDirectory(Requirements.SWResources + "Version\\");
+                       res = Generals.DownloadFile(new Uri(url), Requirements.SWResources + "Version\\setup_" + System.IO.Path.GetFileName(url)).Result;
+                       downloaded.SetResult(res);
                    }, "دانلود نسخه نرم افزار");
+                await downloaded.Task;
                 ZipFilename.Text = Generals.GetVersionFile(Requirements.SWResources + "Version\\", "*.zip", "", "setup");
                 CheckZipFile(Path.GetFileNameWithoutExtension(ZipFilename.Text));
             }
@@ -152,7 +157,8 @@ namespace DordaLix.Pages
                 {
                     _SQL2012ORGreater = SQL2012OrGreater.IsChecked.GetValueOrDefault();
                 });
-                UnZipFile(_SetupPath, _ZipFilename, error, _fileVersion, _SQL2012ORGreater);
+                if (!UnZipFile(_SetupPath, _ZipFilename, error, _fileVersion, _SQL2012ORGreater))
+                    return;
                 OnAction3(null, true, true, true);
                 try
                 {
@@ -189,24 +195,24 @@ namespace DordaLix.Pages
         {
             ErrorMessage.Visibility = System.Windows.Visibility.Hidden;
         }
-        protected void UnZipFile(string SetupPath, string ZipFilename, string System32Path, string FileVersion, bool _Sql2017OrGreater)
+        protected bool UnZipFile(string SetupPath, string ZipFilename, string System32Path, string FileVersion, bool _Sql2017OrGreater)
         {
             ShowStatusBar("... کنترل اطلاعات ورودی",false);
             #region Control data
             if (ZipFilename.Trim() == "")
             {
                 MessageBox.Show("فایل فشرده انتخاب نشده است");
-                return;
+                return false;
             }
             if (SetupPath.Trim() == "")
             {
                 MessageBox.Show("مسیر نصب برنامه انتخاب نشده است");
-                return;
+                return false;
             }
             if (FileVersion.Trim() == "")
             {
                 MessageBox.Show("ورژن برنامه صحیح نمیباشد");
-                return;
+                return false;
             }
             #endregion
             try
@@ -216,7 +222,7 @@ namespace DordaLix.Pages
                  if (System.IO.Directory.Exists(SetupPath))
                 {
                     if (System.Windows.MessageBox.Show("مسیر خروجی برنامه وجود دارد ، آیا میخواهید در همین مسیر بازنویسی گردد؟", "تائیدیه حذف", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
-                        return;
+                        return false;
                 }
                 else
                 {
@@ -234,11 +240,13 @@ namespace DordaLix.Pages
                 z.ExtractAll(ZipFilename, "", SetupPath);
                 #endregion
                 ShowStatusBar("", false);
+                return true;
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
                 ShowStatusBar("", false);
+                return false;
             }
         }
 

@@ -67,7 +67,7 @@ namespace DordaLix.Pages
             {
                 try
                 {
-                    this.ExecSQLCommand("use [" + (RestoreDBName ?? String.Empty).Replace("]", "]]") +
+                    Result = this.ExecSQLCommand("use [" + (RestoreDBName ?? String.Empty).Replace("]", "]]") +
                                        "] Update SysPlace SET PlaceDesc = @PlaceDesc, PlaceShortCut = @PlaceDesc WHERE PlaceId = 1 ",
                                        ConnectionString,
                                        new SqlParameter("@PlaceDesc", PlaceDesc));
@@ -115,7 +115,7 @@ namespace DordaLix.Pages
 
                 try
                 {
-                    if (_doStoreNewDataBase)
+                    if (Result)
                     {
                         String servers;
                         String DataBaseFar;
