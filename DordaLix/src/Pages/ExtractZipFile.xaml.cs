@@ -127,10 +127,8 @@ namespace DordaLix.Pages
                     () =>
                    {
                        string url = "https://downloads.example/Customers/dl/Client/1.0.5.76.zip";
-                       bool res = false;
                        Directory.CreateDirectory(Requirements.SWResources + "Version\\");
-                       res = Generals.DownloadFile(new Uri(url), Requirements.SWResources + "Version\\setup_" + System.IO.Path.GetFileName(url)).Result;
-                       downloaded.SetResult(res);
+                       downloaded.SetResult(Generals.DownloadFile(new Uri(url), Requirements.SWResources + "Version\\setup_" + System.IO.Path.GetFileName(url)).Result);
                    }, "دانلود نسخه نرم افزار");
                 await downloaded.Task;
                 ZipFilename.Text = Generals.GetVersionFile(Requirements.SWResources + "Version\\", "*.zip", "", "setup");

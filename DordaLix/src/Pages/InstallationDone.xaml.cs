@@ -57,7 +57,6 @@ namespace DordaLix.Pages
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
-            BitmapSource tama;
             var imageAddress = new Uri(AppDomain.CurrentDomain.BaseDirectory + "finish.gif", UriKind.RelativeOrAbsolute);
             GifBitmapDecoder decoder = new GifBitmapDecoder(imageAddress, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
             int frameCount = decoder.Frames.Count;
@@ -70,8 +69,7 @@ namespace DordaLix.Pages
                     {
                         Dispatcher.Invoke(new Action(() =>
                         {
-                            tama = (BitmapSource)decoder.Frames[i];
-                            image1.Source = tama;
+                            image1.Source = decoder.Frames[i];
                         }));
                         Thread.Sleep(4000);
                     }
