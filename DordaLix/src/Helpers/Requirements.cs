@@ -94,7 +94,7 @@ namespace DordaLix.Helpers
         {
             while (true)
             {
-                if (Requirements.GetTotalFreeSpaceMb(@Default) < 8000)
+                if (Requirements.GetTotalFreeSpaceMb(Default) < requiredSpace)
                 {
                     System.Windows.Forms.MessageBox.Show(ErrorMessage, "حافظه ناکافی !", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information, System.Windows.Forms.MessageBoxDefaultButton.Button1, System.Windows.Forms.MessageBoxOptions.RtlReading);
 
@@ -246,7 +246,7 @@ namespace DordaLix.Helpers
                     RegistryKey ndpKey = hklm.OpenSubKey(@"SOFTWARE\SAP BusinessObjects\Crystal Reports for .NET Framework 4.0\Crystal Reports", false);
                     if (ndpKey != null)
                     {
-                        if (ndpKey != null && ndpKey.GetValueNames().Any(a => a == "CRRuntime32Version"))
+                        if (ndpKey.GetValueNames().Any(a => a == "CRRuntime32Version"))
                             return true;
                     }
 
